@@ -33,17 +33,17 @@ namespace Theme_PathTool
             if (Directory.Exists(path))
             {
                 //是文件夹
-                rootDir = path.Substring(0, path.LastIndexOf('\\'));
-                packOriginalName = path.Substring(path.LastIndexOf('\\') + 1);
+                rootDir = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
+                packOriginalName = path.Substring(path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                
                 //G:\emuc\emu7.0\theme_185\MT_185MI1\description.xml
-                packDescrXMLPath = path + "\\description.xml";
+                packDescrXMLPath = path + Path.DirectorySeparatorChar + "description.xml";
                 // The "~" suffix keeps the working folder next to the source, with a name distinct
                 // from it. It is deleted whenever it already exists before reuse.
-                packTmpFolder = rootDir + "\\" + packOriginalName + "~";
+                packTmpFolder = rootDir + Path.DirectorySeparatorChar + packOriginalName + "~";
                 packType = 0;
 
-                packOrigDir = rootDir + "\\" + packOriginalName;
+                packOrigDir = rootDir + Path.DirectorySeparatorChar + packOriginalName;
                 checkXML(packDescrXMLPath);
 
             }
@@ -52,8 +52,8 @@ namespace Theme_PathTool
                 //是压缩文件
                 rootDir = Path.GetDirectoryName(path); ;
                 packOriginalName = Path.GetFileNameWithoutExtension(path);
-                packTmpFolder = rootDir + "\\" + packOriginalName + "~";
-                packDescrXMLPath = packTmpFolder + "\\description.xml";
+                packTmpFolder = rootDir + Path.DirectorySeparatorChar + packOriginalName + "~";
+                packDescrXMLPath = packTmpFolder + Path.DirectorySeparatorChar + "description.xml";
 
                 packType = 1;
 
@@ -67,7 +67,7 @@ namespace Theme_PathTool
                 Cmd.unZipLock(path , packTmpFolder); 
 
                 checkXML(packDescrXMLPath);
-                packDesDir = rootDir + "\\" + packOriginalName;
+                packDesDir = rootDir + Path.DirectorySeparatorChar + packOriginalName;
             }
         }
 
@@ -181,11 +181,11 @@ namespace Theme_PathTool
             //建文件夹
             Cmd.md(packInfo.packDesDir);
             //描述文件
-            Cmd.copy(packInfo.packTmpFolder + "\\description.xml", packInfo.packDesDir + "\\description.xml");
+            Cmd.copy(packInfo.packTmpFolder + Path.DirectorySeparatorChar + "description.xml", packInfo.packDesDir + Path.DirectorySeparatorChar + "description.xml");
             //必须复制的文件夹
-            Cmd.copy(packInfo.packTmpFolder + "\\preview", packInfo.packDesDir + "\\preview");
-            Cmd.copy(packInfo.packTmpFolder + "\\unlock", packInfo.packDesDir + "\\unlock");
-            Cmd.copy(packInfo.packTmpFolder + "\\wallpaper", packInfo.packDesDir + "\\wallpaper");
+            Cmd.copy(packInfo.packTmpFolder + Path.DirectorySeparatorChar + "preview", packInfo.packDesDir + Path.DirectorySeparatorChar + "preview");
+            Cmd.copy(packInfo.packTmpFolder + Path.DirectorySeparatorChar + "unlock", packInfo.packDesDir + Path.DirectorySeparatorChar + "unlock");
+            Cmd.copy(packInfo.packTmpFolder + Path.DirectorySeparatorChar + "wallpaper", packInfo.packDesDir + Path.DirectorySeparatorChar + "wallpaper");
 
             DirectoryInfo dirInfo = new DirectoryInfo(packInfo.packTmpFolder);
             FileInfo[] fileDir = dirInfo.GetFiles("*.*");
@@ -200,8 +200,8 @@ namespace Theme_PathTool
                     // Inner archives are stored without an extension, the reverse of the packing
                     // step. They are given ".zip" here before extraction into a folder of the same
                     // name.
-                    Cmd.ren(packInfo.packTmpFolder + "\\" + fileInfo.Name, packInfo.packTmpFolder + "\\" + fileInfo.Name + ".zip");
-                    Cmd.unZip(packInfo.packTmpFolder + "\\" + fileInfo.Name + ".zip", packInfo.packDesDir + "\\" + fileInfo.Name);
+                    Cmd.ren(packInfo.packTmpFolder + Path.DirectorySeparatorChar + fileInfo.Name, packInfo.packTmpFolder + Path.DirectorySeparatorChar + fileInfo.Name + ".zip");
+                    Cmd.unZip(packInfo.packTmpFolder + Path.DirectorySeparatorChar + fileInfo.Name + ".zip", packInfo.packDesDir + Path.DirectorySeparatorChar + fileInfo.Name);
                 }
 
             }
@@ -218,11 +218,11 @@ namespace Theme_PathTool
                 Cmd.del(packInfo.packTmpFolder);
             Cmd.md(packInfo.packTmpFolder);
             //描述文件
-            Cmd.copy(packInfo.packOrigDir + "\\description.xml", packInfo.packTmpFolder + "\\description.xml");
+            Cmd.copy(packInfo.packOrigDir + Path.DirectorySeparatorChar + "description.xml", packInfo.packTmpFolder + Path.DirectorySeparatorChar + "description.xml");
             //必须复制的文件夹
-            Cmd.copy(packInfo.packOrigDir + "\\preview", packInfo.packTmpFolder + "\\preview");
-            Cmd.copy(packInfo.packOrigDir + "\\unlock", packInfo.packTmpFolder + "\\unlock");
-            Cmd.copy(packInfo.packOrigDir + "\\wallpaper", packInfo.packTmpFolder + "\\wallpaper");
+            Cmd.copy(packInfo.packOrigDir + Path.DirectorySeparatorChar + "preview", packInfo.packTmpFolder + Path.DirectorySeparatorChar + "preview");
+            Cmd.copy(packInfo.packOrigDir + Path.DirectorySeparatorChar + "unlock", packInfo.packTmpFolder + Path.DirectorySeparatorChar + "unlock");
+            Cmd.copy(packInfo.packOrigDir + Path.DirectorySeparatorChar + "wallpaper", packInfo.packTmpFolder + Path.DirectorySeparatorChar + "wallpaper");
             //压缩目录
             DirectoryInfo dirInfo = new DirectoryInfo(packInfo.packOrigDir);
             //以下代码获取文件夹的名称 
@@ -238,17 +238,17 @@ namespace Theme_PathTool
                 {
                     Console.WriteLine("压缩:" + subDirInfo.Name);
                     // Each part folder's contents, not the folder itself, are zipped because of
-                    // "\*". The archive is then renamed to the bare folder name, so "icons"
+                    // separator + "*". The archive is then renamed to the bare folder name, so "icons"
                     // becomes a file "icons" inside the package.
-                    Cmd.zip(packInfo.packOrigDir + "\\" + subDirInfo.Name + "\\*", packInfo.packTmpFolder + "\\" + subDirInfo.Name + ".zip");
-                    Cmd.ren(packInfo.packTmpFolder + "\\" + subDirInfo.Name + ".zip", packInfo.packTmpFolder + "\\" + subDirInfo.Name);
+                    Cmd.zip(packInfo.packOrigDir + Path.DirectorySeparatorChar + subDirInfo.Name + Path.DirectorySeparatorChar + "*", packInfo.packTmpFolder + Path.DirectorySeparatorChar + subDirInfo.Name + ".zip");
+                    Cmd.ren(packInfo.packTmpFolder + Path.DirectorySeparatorChar + subDirInfo.Name + ".zip", packInfo.packTmpFolder + Path.DirectorySeparatorChar + subDirInfo.Name);
                 }
             }
             //压缩Temp
-            Cmd.zip(packInfo.packTmpFolder + "\\*", packInfo.rootDir + "\\" + packInfo.themeName + ".zip");
+            Cmd.zip(packInfo.packTmpFolder + Path.DirectorySeparatorChar + "*", packInfo.rootDir + Path.DirectorySeparatorChar + packInfo.themeName + ".zip");
             // The final name is title, major version and ".0.hwt". For example, title "Blue" with
             // version "7.1" gives "Blue_7.0.hwt".
-            Cmd.ren(packInfo.rootDir + "\\" + packInfo.themeName + ".zip", packInfo.rootDir + "\\" + packInfo.themeName + "_" + packInfo.emuiVersion + ".0.hwt");
+            Cmd.ren(packInfo.rootDir + Path.DirectorySeparatorChar + packInfo.themeName + ".zip", packInfo.rootDir + Path.DirectorySeparatorChar + packInfo.themeName + "_" + packInfo.emuiVersion + ".0.hwt");
 
             //删除Temp
             Cmd.del(packInfo.packTmpFolder);
