@@ -56,6 +56,9 @@ namespace Theme_PathTool.Tests
                 .Select(f => Path.GetRelativePath(root, f).Replace('\\', '/') + "=" + File.ReadAllText(f))
                 .OrderBy(s => s, StringComparer.Ordinal).ToArray();
 
+        static string[] Files(ZipArchive zip) =>
+            zip.Entries.Where(e => e.Name != "").Select(e => e.FullName.Replace('\\', '/')).Order().ToArray();
+
         [Fact]
         public void PackWritesPackageWithInnerArchives()
         {
@@ -65,9 +68,9 @@ namespace Theme_PathTool.Tests
             Assert.Equal(new[] { "Blue", "Blue_7.0.hwt" }, Directory.GetFileSystemEntries(dir).Select(Path.GetFileName).Order());
             using var package = ZipFile.OpenRead(Path.Combine(dir, "Blue_7.0.hwt"));
             Assert.Equal(new[] { "com.android.systemui", "description.xml", "icons", "preview/p.png", "unlock/u.xml", "wallpaper/w.jpg" },
-                package.Entries.Where(e => e.Name != "").Select(e => e.FullName.Replace('\\', '/')).Order());
+                Files(package));
             using var icons = new ZipArchive(package.GetEntry("icons")!.Open());
-            Assert.Equal(new[] { "a.png", "sub/b.png" }, icons.Entries.Where(e => e.Name != "").Select(e => e.FullName.Replace('\\', '/')).Order());
+            Assert.Equal(new[] { "a.png", "sub/b.png" }, Files(icons));
         }
 
         [Fact]
