@@ -343,7 +343,8 @@ namespace Theme_PathTool
         //解压
         public static void unZip(string inb, string outc)
         {
-            string cmd = "x \"" + inb + "\" -o\"" + outc + "\"";
+            // -aoa overwrites files left by an earlier unpack instead of asking on the console.
+            string cmd = "x -aoa \"" + inb + "\" -o\"" + outc + "\"";
             Run7z(cmd);
         }
 

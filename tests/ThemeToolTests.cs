@@ -87,6 +87,11 @@ namespace Theme_PathTool.Tests
             Assert.Equal(expected, Tree(Path.Combine(dir, "Blue_7.0")));
             Assert.True(File.Exists(package));
             Assert.Equal(new[] { "Blue", "Blue_7.0", "Blue_7.0.hwt" }, Directory.GetFileSystemEntries(dir).Select(Path.GetFileName).Order());
+
+            Write(theme, "icons/a.png", "a2");
+            Run(theme);
+            Run(package);
+            Assert.Equal(Tree(theme), Tree(Path.Combine(dir, "Blue_7.0")));
         }
 
         [Fact]
