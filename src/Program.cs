@@ -8,7 +8,8 @@ namespace Theme_PathTool
     {
         public string themeName;
         /// <summary>
-        /// -1 means no description file was read. -2 means the version's leading part was empty.
+        /// -1 means no description file was read. -2 means the version's leading part was empty
+        /// or not a number.
         /// </summary>
         public int emuiVersion = -1;
         public string packOriginalName;
@@ -88,10 +89,10 @@ namespace Theme_PathTool
             string tmps;
 
             // Only the part before the first dot counts. "7.1" gives 7, and ".5" gives an empty
-            // part, marked as -2. A non-numeric part makes Convert throw.
+            // part, marked as -2, as is a non-numeric part such as "V7".
             tmps = list1[0].InnerXml;
             string[] arr = tmps.Split('.');
-            if (arr[0].Length == 0)
+            if (arr[0].Length == 0 || !int.TryParse(arr[0], out emuiVersion))
                 emuiVersion = -2;
             else
                 emuiVersion = Convert.ToInt32(arr[0]);//版本号整理 
