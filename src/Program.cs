@@ -310,14 +310,15 @@ namespace Theme_PathTool
                 p.StartInfo.CreateNoWindow = true;
                 try
                 {
-                    // 7z is found through the PATH. If it cannot be started, the call returns
-                    // silently and nothing is extracted or written, so later steps see missing
-                    // files rather than an error.
+                    // 7z is found through the PATH. If it cannot be started, an error is printed
+                    // and the call returns, so nothing is extracted or written and later steps
+                    // see missing files.
                     p.Start();
                 }
                 catch (System.ComponentModel.Win32Exception)
                 {
                     //未安装7z或未设置系统变量
+                    Console.WriteLine("Error:未安装7z或未设置系统变量");
                     return;
                 }
                 // Waiting is needed because the next step renames or reads the archive 7z is
