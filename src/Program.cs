@@ -92,10 +92,8 @@ namespace Theme_PathTool
             // part, marked as -2, as is a non-numeric part such as "V7".
             tmps = list1[0].InnerXml;
             string[] arr = tmps.Split('.');
-            if (arr[0].Length == 0 || !int.TryParse(arr[0], out emuiVersion))
+            if (arr[0].Length == 0 || !int.TryParse(arr[0], out emuiVersion))//版本号整理
                 emuiVersion = -2;
-            else
-                emuiVersion = Convert.ToInt32(arr[0]);//版本号整理 
 
             themeName = list2[0].InnerXml;
             }
