@@ -331,81 +331,80 @@ namespace Theme_PathTool
         }
 
         //重命名
-        public static void ren(string inb, string outc)
+        public static void ren(string source, string target)
         {
             //如果要修改名字的文件已经存在，删除
-            if (File.Exists(outc))
-                File.Delete(outc);
+            if (File.Exists(target))
+                File.Delete(target);
 
-            File.Move(inb, outc);
+            File.Move(source, target);
         }
 
         //解压
-        public static void unZip(string inb, string outc)
+        public static void unZip(string source, string target)
         {
             // -aoa overwrites files left by an earlier unpack instead of asking on the console.
-            string cmd = "x -aoa \"" + inb + "\" -o\"" + outc + "\"";
+            string cmd = "x -aoa \"" + source + "\" -o\"" + target + "\"";
             Run7z(cmd);
         }
 
         //压缩
-        public static void zip(string inb, string outc)
+        public static void zip(string source, string target)
         {
-            string cmd = "a -tzip \"" + outc + "\" \"" + inb + "\"";
+            string cmd = "a -tzip \"" + target + "\" \"" + source + "\"";
             Run7z(cmd);
         }
 
         //压缩特殊处理，防止压缩包被锁定
-        public static void unZipLock(string inb, string outc)
+        public static void unZipLock(string source, string target)
         {
-            string real = inb;
             string zipPath;
 
-            if (File.Exists(inb))
+            if (File.Exists(source))
             {
                 // Only ".hwt" and ".HWT" are matched exactly. Any other extension, or none, goes
                 // to the branch that appends ".zip".
-                if ((string.Compare(Path.GetExtension(inb), ".hwt") == 0 || string.Compare(Path.GetExtension(inb), ".HWT") == 0))
+                if ((string.Compare(Path.GetExtension(source), ".hwt") == 0 || string.Compare(Path.GetExtension(source), ".HWT") == 0))
                 {
                     //改名为zip解压后再改回来
-                    zipPath = inb.Replace(".hwt", ".zip");
+                    zipPath = source.Replace(".hwt", ".zip");
                     zipPath = zipPath.Replace(".HWT", ".zip");
                     // The package is renamed to ".zip" for extraction and renamed back afterwards.
                     // The original file keeps its name once this returns.
-                    ren(real, zipPath);
-                    unZip(zipPath, outc);
-                    ren(zipPath, real);
+                    ren(source, zipPath);
+                    unZip(zipPath, target);
+                    ren(zipPath, source);
                 }
                 else
                 {
                     // For example, "a.pkg" becomes "a.pkg.zip" while it is extracted, then "a.pkg"
                     // again.
-                    zipPath = inb + ".zip";
-                    ren(inb, zipPath);
-                    unZip(zipPath, outc);
-                    ren(zipPath, inb);
+                    zipPath = source + ".zip";
+                    ren(source, zipPath);
+                    unZip(zipPath, target);
+                    ren(zipPath, source);
                 }
             }
         }
 
-        public static void md(string inb)
+        public static void md(string path)
         {
-            if (!Directory.Exists(inb))
+            if (!Directory.Exists(path))
             {
-                Directory.CreateDirectory(inb);
+                Directory.CreateDirectory(path);
             }
         }
 
-        public static void del(string inb)
+        public static void del(string path)
         {
-            if (Directory.Exists(inb))
+            if (Directory.Exists(path))
             {
                 // Deletes recursively, including any unpacked or packed contents.
-                Directory.Delete(inb, true);
+                Directory.Delete(path, true);
             }
-            else if (File.Exists(inb))
+            else if (File.Exists(path))
             {
-                File.Delete(inb);
+                File.Delete(path);
             }
         }
 
@@ -438,18 +437,18 @@ namespace Theme_PathTool
             }
         }
 
-        public static void copy(string inb, string outc)
+        public static void copy(string source, string target)
         {
             // A source that is neither a file nor a folder is skipped silently, so a missing
             // preview folder does not stop the run.
-            if (File.Exists(inb))
+            if (File.Exists(source))
             {
-                File.Copy(inb, outc, true);
+                File.Copy(source, target, true);
             }
-            else if (Directory.Exists(inb))
+            else if (Directory.Exists(source))
             {
                 //递归复制文件夹
-                CopyDir(inb, outc);
+                CopyDir(source, target);
             }
 
         }
