@@ -82,20 +82,17 @@ namespace Theme_PathTool
             XmlDocument doc = new XmlDocument();
             doc.Load(packDescrPath);
             XmlElement root = doc.DocumentElement;
-            XmlNodeList list1 = root.GetElementsByTagName("version");
-            XmlNodeList list2 = root.GetElementsByTagName("title");
+            XmlNodeList versionNodes = root.GetElementsByTagName("version");
+            XmlNodeList titleNodes = root.GetElementsByTagName("title");
   
-
-            string tmps;
 
             // Only the part before the first dot counts. "7.1" gives 7, and ".5" gives an empty
             // part, marked as -2, as is a non-numeric part such as "V7".
-            tmps = list1[0].InnerXml;
-            string[] arr = tmps.Split('.');
+            string[] arr = versionNodes[0].InnerXml.Split('.');
             if (arr[0].Length == 0 || !int.TryParse(arr[0], out emuiVersion))//版本号整理
                 emuiVersion = -2;
 
-            themeName = list2[0].InnerXml;
+            themeName = titleNodes[0].InnerXml;
             }
         }
 
