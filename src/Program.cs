@@ -51,7 +51,7 @@ namespace Theme_PathTool
             if (File.Exists(path))
             {
                 //是压缩文件
-                rootDir = Path.GetDirectoryName(path); ;
+                rootDir = Path.GetDirectoryName(path);
                 packOriginalName = Path.GetFileNameWithoutExtension(path);
                 packTmpFolder = rootDir + Path.DirectorySeparatorChar + packOriginalName + "~";
                 packDescrXMLPath = packTmpFolder + Path.DirectorySeparatorChar + "description.xml";
@@ -115,7 +115,7 @@ namespace Theme_PathTool
     class Program{
 
         public static void Main(string[] args){
-            string tmpStr = "";
+            string path = "";
             PackInfo packInfo;
 
             if (args.Length == 0)
@@ -125,17 +125,17 @@ namespace Theme_PathTool
                 Console.WriteLine("PS：本程序调用7z来压缩，使用前请安装7z，并设置好系统变量");
                 Console.WriteLine("V1.2版新增功能：修复解压文件名问题");
                 Console.WriteLine("V1.1版新增功能：1、添加可拖拉文件到控制台进行操作；；2、打包主题包以description.xml中的title+version为准");
-                tmpStr = Console.ReadLine();
+                path = Console.ReadLine();
                 // Dragging a path into the console can wrap it in quotes, which would make the
                 // existence checks fail.
-                tmpStr = tmpStr.Replace("\"", "");
+                path = path.Replace("\"", "");
             }
             else
             {
-                tmpStr = args[0];
+                path = args[0];
             }
 
-            packInfo = new PackInfo(tmpStr);
+            packInfo = new PackInfo(path);
             // -1 and -2 stop before any packing or unpacking, so nothing on disk is changed.
             switch (packInfo.emuiVersion)
             {
@@ -184,10 +184,10 @@ namespace Theme_PathTool
             Cmd.copy(packInfo.packTmpFolder + Path.DirectorySeparatorChar + "wallpaper", packInfo.packDesDir + Path.DirectorySeparatorChar + "wallpaper");
 
             DirectoryInfo dirInfo = new DirectoryInfo(packInfo.packTmpFolder);
-            FileInfo[] fileDir = dirInfo.GetFiles("*.*");
-            for (int i = 0; i < fileDir.Length; i++)
+            FileInfo[] files = dirInfo.GetFiles("*.*");
+            for (int i = 0; i < files.Length; i++)
             {
-                FileInfo fileInfo = fileDir[i];
+                FileInfo fileInfo = files[i];
                 // Only top-level files are extracted. description.xml is copied as is, and the
                 // plain folders are copied above.
                 if (String.Compare(fileInfo.Name, "description.xml") != 0)
@@ -417,12 +417,12 @@ namespace Theme_PathTool
             }
 
             string[] files = Directory.GetFiles(fromDir);
-            foreach (string formFileName in files)
+            foreach (string fromFileName in files)
             {
-                string fileName = Path.GetFileName(formFileName);
+                string fileName = Path.GetFileName(fromFileName);
                 string toFileName = Path.Combine(toDir, fileName);
                 // Existing target files are overwritten.
-                File.Copy(formFileName, toFileName, true);
+                File.Copy(fromFileName, toFileName, true);
             }
 
             string[] fromDirs = Directory.GetDirectories(fromDir);
